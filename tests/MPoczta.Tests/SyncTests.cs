@@ -58,6 +58,7 @@ public sealed class SyncTests : IDisposable
             _db.GetFolders(_account.Id).Select(f => (f.ServerName, f.Kind)));
         // Two syncs of one folder side by side, as MainViewModel starts them, still store each message once.
         await Task.WhenAll(_sync.SyncFolderAsync(_account, inbox), _sync.SyncFolderAsync(_account, inbox));
+        await _sync.SyncFolderAsync(_account, _db.GetFolders(_account.Id)[1]);
         var stored = _db.GetMessages(inbox.Id, 500);
         Assert.Equal(["Trzecia", "Druga", "Pierwsza"], stored.Select(h => h.Subject));
         Assert.Contains("jan@example.pl", stored[0].From);

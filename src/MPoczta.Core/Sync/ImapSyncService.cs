@@ -121,8 +121,9 @@ public sealed class ImapSyncService(MailDatabase db, Func<Account, string> passw
     private void Forget(Folder folder, MessageHeader header)
     {
         db.DeleteMessage(header.Id);
+        string path = PathOf(folder, header);
         // File.Delete throws when the folder of the file was never made, as before a first download.
-        if (File.Exists(PathOf(folder, header))) File.Delete(PathOf(folder, header));
+        if (File.Exists(path)) File.Delete(path);
     }
 
     private async Task WithFolderAsync(Account account, Folder folder, FolderAccess access, Func<IMailFolder, Task> action)
