@@ -65,10 +65,11 @@ public static class HtmlRenderer
             // not show.
             if (ms.Length > MaxInlineImageBytes) continue;
             string uri = $"data:{part.ContentType.MimeType};base64,{Convert.ToBase64String(ms.ToArray())}";
-            // The Content-ID is regex-escaped so characters such as "." or "+" match literally;
+            // The Content-ID is regex-escaped so characters such as "." or "+" match literally, and
+            // must end where the URL ends, so a shorter id does not match the start of a longer one;
             // the match ignores case.
             html = System.Text.RegularExpressions.Regex.Replace(
-                html, "cid:" + System.Text.RegularExpressions.Regex.Escape(part.ContentId),
+                html, "cid:" + System.Text.RegularExpressions.Regex.Escape(part.ContentId) + "(?=[\"'\\s)>]|$)",
                 uri, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         }
         return html;

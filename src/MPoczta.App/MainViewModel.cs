@@ -19,6 +19,7 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty] private string _status = "";
     [ObservableProperty] private string _searchText = "";
     [ObservableProperty] private bool _isBusy;
+    private bool _syncOnSelect = true;
 
     public bool HasAccount => _account != null;
     public string AccountTitle => _account?.Address ?? "Brak konta";
@@ -36,9 +37,11 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         ReloadFolders();
-        // ??= keeps a folder already chosen. Setting it here starts that folder's sync through
-        // OnSelectedFolderChanged.
+        // ??= keeps a folder already chosen. Setting it here shows that folder's stored messages
+        // but starts no sync: RefreshAsync syncs it once, after the folder list.
+        _syncOnSelect = false;
         SelectedFolder ??= Folders.FirstOrDefault(f => f.Folder.Kind == FolderKind.Inbox) ?? Folders.FirstOrDefault();
+        _syncOnSelect = true;
         await RefreshAsync();
     }
 
@@ -114,7 +117,9 @@ public sealed partial class MainViewModel : ObservableObject
             Status = "Pobieranie listy folderów…";
             await AppServices.Sync.SyncFoldersAsync(_account);
             ReloadFolders();
+            _syncOnSelect = false;
             SelectedFolder ??= Folders.FirstOrDefault(f => f.Folder.Kind == FolderKind.Inbox) ?? Folders.FirstOrDefault();
+            _syncOnSelect = true;
         }
         catch (Exception ex) { Status = "Błąd: " + ex.Message; return; }
         finally { IsBusy = false; }
@@ -153,7 +158,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (!string.IsNullOrWhiteSpace(SearchText)) SearchText = "";
         ReloadMessages();
         // Not awaited. SyncFolderAsync catches its own errors and reports them in Status.
-        if (value != null) _ = SyncFolderAsync(value);
+        if (value != null && _syncOnSelect) _ = SyncFolderAsync(value);
     }
 
     partial void OnSelectedMessageChanged(MessageVm? value)

@@ -56,7 +56,7 @@ public sealed class SyncTests : IDisposable
         var inbox = _db.GetFolders(_account.Id)[0];
         Assert.Equal([("INBOX", FolderKind.Inbox), ("Archiwum", FolderKind.Other)],
             _db.GetFolders(_account.Id).Select(f => (f.ServerName, f.Kind)));
-        // Two syncs of one folder side by side, as MainViewModel starts them, still store each message once.
+        // Two syncs of one folder side by side, as MainViewModel can start them, still store each message once.
         await Task.WhenAll(_sync.SyncFolderAsync(_account, inbox), _sync.SyncFolderAsync(_account, inbox));
         await _sync.SyncFolderAsync(_account, _db.GetFolders(_account.Id)[1]);
         var stored = _db.GetMessages(inbox.Id, 500);
